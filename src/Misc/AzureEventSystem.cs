@@ -4,11 +4,12 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Azure.ServiceBus;
+using Microsoft.Azure.ServiceBus.InteropExtensions;
 using Microsoft.Azure.ServiceBus.Primitives;
 using IXRIRIX.Cloud.Azure.DTO;
-using IXRIRIX.Common.Extensions;
-using IXRIRIX.Common.Logging;
-using IXRIRIX.Common.Networking;
+using UC.Common.Extensions;
+using UC.Common.Logging;
+using UC.Common.Networking;
 
 namespace IXRIRIX.Cloud.Azure.Misc
 {
