@@ -3,8 +3,8 @@
 // It serves the URLs that src/branding.json names; its AMQP address is its own setting (STUB_AMQP_HOST,
 // STUB_AMQP_PORT), and its TLS key and certificate are read from STUB_CERT_DIR (stubs/run.sh makes them).
 // Besides the calls the library makes it takes the administrator's side for tests and tries: a POST of
-// {username, policy} to the policy URL, and of {username, message} (a notice) or {username, error} (the user's subscriptions end with that error) to the
-// notification URL.
+// {username, policy} to the policy URL, and of {username, message} (a notice to the user's subscriptions) or
+// {username, error} (the user's subscriptions end with that error) to the notification URL.
 'use strict';
 const crypto = require('crypto');
 const fs = require('fs');

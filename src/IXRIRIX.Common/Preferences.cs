@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
@@ -18,7 +17,7 @@ namespace IXRIRIX.Common.Preferences
     {
         public static Preferences Default { get; } = new Preferences();
 
-        private readonly Dictionary<string, string> _values = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "preferences.json")));
+        private readonly Dictionary<string, string> _values = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Preferences).Assembly.Location), "preferences.json")));
 
         public string GetString(PreferencesKey key) => _values.GetValueOrDefault(key.ToString());
     }

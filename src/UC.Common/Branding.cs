@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
@@ -13,7 +12,7 @@ namespace UC.Common.Branding
     {
         public static Branding Current { get; } = new Branding();
 
-        private readonly Dictionary<string, string> _strings = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "branding.json")));
+        private readonly Dictionary<string, string> _strings = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Branding).Assembly.Location), "branding.json")));
 
         public string GetString(string name) => _strings.GetValueOrDefault(name);
     }
