@@ -58,6 +58,10 @@ namespace IXRIRIX.Cloud.Azure.Tests
         {
             UcEnvironment.NoCloudConfig = false;
             _providers.ForEach(provider => provider.Dispose());
+            foreach (var folder in Directory.GetDirectories(Path.GetTempPath(), Path.GetFileName(_folder) + "*"))
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]
