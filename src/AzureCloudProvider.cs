@@ -45,12 +45,12 @@ namespace IXRIRIX.Cloud.Azure
 		private readonly AsyncDuplicateLock _lock = new AsyncDuplicateLock();
 		private readonly ConcurrentDictionary<string, string> _tokens = new ConcurrentDictionary<string, string>();
 		private readonly ConcurrentDictionary<string, AzureEventSystem> _eventSystems = new ConcurrentDictionary<string, AzureEventSystem>();
-		private readonly Dictionary<string, Tuple<LoginCredentials, string>> _creds;
+		private readonly ConcurrentDictionary<string, Tuple<LoginCredentials, string>> _creds;
 		private readonly Dictionary<string, Cache> _caches;
 
 		public AzureCloudProvider(IKeyValueStorageFactory storageFactory)
 		{
-			_creds = new Dictionary<string, Tuple<LoginCredentials, string>>();
+			_creds = new ConcurrentDictionary<string, Tuple<LoginCredentials, string>>();
 			_caches = new Dictionary<string, Cache>
 			{
 				{ConfigProviderContext, new Cache(storageFactory, "azure_cloud_provider_config.cache", expectedItems: 1000)},
@@ -223,7 +223,7 @@ namespace IXRIRIX.Cloud.Azure
 			{
 				await ExecuteWithAccessTokenWithRetryContext(NotesProviderContext, async accessToken =>
 				{
-					Logger.Debug(await _httpClient.Value.PostJsonForResultAsString(NotesUrl, dict, new Dictionary<string, string> { { "Authorization", accessToken } }));
+					Logger.Debug(await _httpClient.Value.PostJsonForResultAsString(NotesUrl, dict, new Dictionary<string, string> { { "Authorization", $"Bearer {accessToken}" } }));
 					return true;
 				});
 			}
@@ -246,7 +246,7 @@ namespace IXRIRIX.Cloud.Azure
 			{
 				await ExecuteWithAccessTokenWithRetryContext(ConfigProviderContext, async accessToken =>
 				{
-					Logger.Debug(await _httpClient.Value.PostJsonForResultAsString(ConfigUrl, dict, new Dictionary<string, string> { { "Authorization", accessToken } }));
+					Logger.Debug(await _httpClient.Value.PostJsonForResultAsString(ConfigUrl, dict, new Dictionary<string, string> { { "Authorization", $"Bearer {accessToken}" } }));
 					return true;
 				});
 			}
@@ -458,6 +458,14 @@ namespace IXRIRIX.Cloud.Azure
 				keyValuePair.Value.Dispose();
 			}
 			_caches.Clear();
+			foreach (var eventSystem in _eventSystems.Values)
+			{
+				eventSystem.ConfigurationUpdated -= OnConfigurationUpdated;
+				eventSystem.PoliciesUpdated -= OnPoliciesUpdated;
+				eventSystem.Exception -= EventSystemOnException;
+				eventSystem.Dispose();
+			}
+			_eventSystems.Clear();
 			if (_httpClient.IsValueCreated)
 			{
 				_httpClient.Value.Dispose();

@@ -123,7 +123,7 @@ http.createServer((req, res) => {
     req.on('data', chunk => text += chunk);
     req.on('end', () => {
         const handler = routes.get(new URL(req.url, listenUrl).pathname);
-        const token = String(req.headers.authorization || '').replace(/^Bearer /, '');
+        const token = (/^Bearer (.+)$/.exec(req.headers.authorization || '') || [])[1];
         let answer;
         try {
             answer = handler ? handler(req, text ? JSON.parse(text) : {}, tokens.get(token)) : [404];

@@ -186,6 +186,26 @@ namespace IXRIRIX.Cloud.Azure.Tests
         }
 
         [Fact]
+        public async Task ADisposedProviderRaisesNoMoreNotices()
+        {
+            var disposed = NewProvider();
+            var disposedNotices = 0;
+            disposed.ConfigurationChanged += (sender, e) => disposedNotices++;
+            await disposed.InitializeConfig(_creds, "partner");
+            var live = NewProvider(_folder + "-another");
+            var liveNotice = new TaskCompletionSource<bool>();
+            live.ConfigurationChanged += (sender, e) => liveNotice.TrySetResult(true);
+            await live.InitializeConfig(_creds, "partner");
+
+            disposed.Dispose();
+            await Notify(new { username = _creds.Username, message = "ConfigurationChanged" });
+
+            await liveNotice.Task.WaitAsync(Patience);
+            await Task.Delay(1000);
+            Assert.Equal(0, disposedNotices);
+        }
+
+        [Fact]
         public async Task AnErrorOnTheSubscriptionMakesTheProviderSignInAgain()
         {
             var provider = NewProvider();
