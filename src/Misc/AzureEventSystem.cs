@@ -17,7 +17,7 @@ namespace IXRIRIX.Cloud.Azure.Misc
     {
         private readonly bool _disposeHttpClient;
         private readonly HttpClient _httpClient;
-        private SubscriptionClient _subscriptionclient;
+        private SubscriptionClient _subscriptionClient;
 
         public string Token { get; }
 
@@ -57,11 +57,11 @@ namespace IXRIRIX.Cloud.Azure.Misc
 
             var tokenProvider = TokenProvider.CreateSharedAccessSignatureTokenProvider(dto.SasToken);
 
-            _subscriptionclient = new SubscriptionClient(dto.ConnectionUrl, dto.TopicName, dto.SubscriptionName, tokenProvider);
+            _subscriptionClient = new SubscriptionClient(dto.ConnectionUrl, dto.TopicName, dto.SubscriptionName, tokenProvider);
 
             // Errors are logged before subscribers see them, so logging happens even when nobody
             // handles Exception.
-            _subscriptionclient.RegisterMessageHandler(MessageHandler,
+            _subscriptionClient.RegisterMessageHandler(MessageHandler,
                                                        new MessageHandlerOptions(args =>
                                                        {
                                                            Logger.Exception(args.Exception);
@@ -80,7 +80,7 @@ namespace IXRIRIX.Cloud.Azure.Misc
                                                       );
         }
 
-        private Task MessageHandler(Message msg, CancellationToken arg2)
+        private Task MessageHandler(Message msg, CancellationToken cancellationToken)
         {
             var        body = msg.GetBody<string>();
             // Matching ignores case, so "PolicyChanged" and "policychanged" both raise
@@ -109,7 +109,7 @@ namespace IXRIRIX.Cloud.Azure.Misc
         {
             // Closing is started in the background and not awaited, so Dispose returns before the
             // subscription is closed.
-            Task.Run(() => _subscriptionclient?.CloseAsync() ?? Task.CompletedTask);
+            Task.Run(() => _subscriptionClient?.CloseAsync() ?? Task.CompletedTask);
 
             // Only a client this class created is disposed; a caller-supplied client stays owned
             // by the caller.
