@@ -30,7 +30,7 @@ namespace IXRIRIX.Cloud.Azure.Misc
         {
             if (httpClient == null)
             {
-                _httpClient           = HttpClientFactory.Default.CreateHttpClient();
+                _httpClient = HttpClientFactory.Default.CreateHttpClient();
                 _disposeHttpClient = true;
             }
             else
@@ -74,7 +74,7 @@ namespace IXRIRIX.Cloud.Azure.Misc
                                                            // With AutoComplete the message is completed once
                                                            // the handler returns without throwing; a throwing
                                                            // handler leaves it for redelivery.
-                                                           AutoComplete          = true,
+                                                           AutoComplete = true,
                                                            MaxAutoRenewDuration = TimeSpan.FromMinutes(1),
                                                        }
                                                       );
@@ -82,7 +82,7 @@ namespace IXRIRIX.Cloud.Azure.Misc
 
         private Task MessageHandler(Message msg, CancellationToken cancellationToken)
         {
-            var        body = msg.GetBody<string>();
+            var body = msg.GetBody<string>();
             // Matching ignores case, so "PolicyChanged" and "policychanged" both raise
             // PoliciesUpdated; any other text is only logged.
             switch (body.ToLower())
@@ -101,8 +101,8 @@ namespace IXRIRIX.Cloud.Azure.Misc
             return Task.CompletedTask;
         }
 
-        public event EventHandler             ConfigurationUpdated;
-        public event EventHandler             PoliciesUpdated;
+        public event EventHandler ConfigurationUpdated;
+        public event EventHandler PoliciesUpdated;
         public event EventHandler<ExceptionReceivedEventArgs> Exception;
 
         public void Dispose()
