@@ -284,10 +284,10 @@ namespace IXRIRIX.Cloud.Azure
 				// The system is stored only after Initialize succeeds; an older system for the
 				// same user is unhooked from the exception handler and disposed so only one
 				// listens per user.
-				_eventSystems.AddOrUpdate(username, x => system, (s, s1) =>
+				_eventSystems.AddOrUpdate(username, key => system, (key, oldSystem) =>
 				{
-					s1.Exception -= EventSystemOnException;
-					s1.Dispose();
+					oldSystem.Exception -= EventSystemOnException;
+					oldSystem.Dispose();
 					return system;
 				});
 			}
@@ -308,7 +308,7 @@ namespace IXRIRIX.Cloud.Azure
 			// The keys are copied first because forced sign-ins may run while another call writes
 			// to _creds.
 			var keys = _creds.Keys.ToArray();
-			var tasks = Task.WhenAll(keys.Select(s => ExecuteWithAccessTokenWithRetryContext(s, s1 => Task.FromResult(true), force: true)));
+			var tasks = Task.WhenAll(keys.Select(context => ExecuteWithAccessTokenWithRetryContext(context, accessToken => Task.FromResult(true), force: true)));
 			Task.Run(() => tasks);
 		}
 
@@ -422,16 +422,16 @@ namespace IXRIRIX.Cloud.Azure
 				}
 				// Policies whose Id is not in the map are dropped; the lookup ignores case, so
 				// "crm" matches CRM.
-				var result = answer.Policy.ToEnumerableWithNullCheck().Select(s =>
+				var result = answer.Policy.ToEnumerableWithNullCheck().Select(policy =>
 				{
-					if (PolicyToControlledFeatureMap.TryGetValue(s.Id, out ControlledFeature controlledFeature))
+					if (PolicyToControlledFeatureMap.TryGetValue(policy.Id, out ControlledFeature controlledFeature))
 					{
 						return new Policy
 						{
-							Id = s.Id,
+							Id = policy.Id,
 							PolicyFeature = controlledFeature,
-							Name = s.Name,
-							IsActive = s.Value
+							Name = policy.Name,
+							IsActive = policy.Value
 						};
 					}
 					return null;
