@@ -154,8 +154,7 @@ namespace IXRIRIX.Cloud.Azure
 					cache.TryGetValue(NotesCacheKey, out object cachedNotes, false);
 					answer = (Dictionary<string, string>)cachedNotes;
 				}
-				var item = answer?.GetValueOrDefault(NotesCacheKey, null);
-				Notes = item;
+				Notes = answer?.GetValueOrDefault(NotesCacheKey, null);
 
 			}
 			catch (Exception e)
@@ -196,13 +195,13 @@ namespace IXRIRIX.Cloud.Azure
 				}
 				// Keys starting with "_" are skipped, and every value arrives Base64 encoded, so
 				// "aGk=" becomes "hi".
-				var item = answer?.Where(w => !w.Key.StartsWith("_")).ToDictionary(d => d.Key, d => new KeyValueItem(d.Key, d.Value.FromBase64String()));
+				var items = answer?.Where(w => !w.Key.StartsWith("_")).ToDictionary(d => d.Key, d => new KeyValueItem(d.Key, d.Value.FromBase64String()));
 				// The old items are always cleared, so a missing answer leaves an empty
 				// configuration rather than stale values.
 				_cfg.Clear();
-				if (item != null)
+				if (items != null)
 				{
-					_cfg.AddRange(item);
+					_cfg.AddRange(items);
 				}
 			}
 			catch (Exception e)
@@ -374,8 +373,7 @@ namespace IXRIRIX.Cloud.Azure
 				catch
 				{
 					Logger.Debug($"Retrying getting access token for {username} (context: {context})");
-					var dto = await Login(creds.Item1, partnerId);
-					accessToken = dto.AccessToken;
+					accessToken = (await Login(creds.Item1, partnerId)).AccessToken;
 					_tokens[username] = accessToken;
 					Logger.Debug($"New Access token for context for {username} (context: {context}) received");
 					Logger.Debug($"Initializing event system for {username}");
@@ -422,7 +420,7 @@ namespace IXRIRIX.Cloud.Azure
 				}
 				// Policies whose Id is not in the map are dropped; the lookup ignores case, so
 				// "crm" matches CRM.
-				var result = answer.Policy.ToEnumerableWithNullCheck().Select(policy =>
+				return answer.Policy.ToEnumerableWithNullCheck().Select(policy =>
 				{
 					if (PolicyToControlledFeatureMap.TryGetValue(policy.Id, out ControlledFeature controlledFeature))
 					{
@@ -436,7 +434,6 @@ namespace IXRIRIX.Cloud.Azure
 					}
 					return null;
 				}).Where(w => w != null).ToArray();
-				return result;
 			}
 			catch (Exception e)
 			{
