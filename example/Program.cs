@@ -1,4 +1,4 @@
-// The host's part, and no more: creates the library's classes as a host would and runs each job once.
+// The host's part, and no more: creates the library's classes as a host would and uses each of them once.
 // Run it through the stand-ins (README): bash stubs/run.sh dotnet run --project example -- USERNAME PASSWORD FILE
 using System;
 using System.IO;

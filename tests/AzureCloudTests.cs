@@ -15,9 +15,9 @@ using Xunit;
 namespace IXRIRIX.Cloud.Azure.Tests
 {
     /// <summary>
-    /// The jobs, through the provider and the service as the host joins them, against the stand-ins of stubs/run.sh.
+    /// The provider, its notices and the upload service, used as the host uses them, against the stand-ins of stubs/run.sh.
     /// </summary>
-    public class JobTests : IDisposable
+    public class AzureCloudTests : IDisposable
     {
         private static readonly HttpClient Http = new HttpClient();
         private static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
